@@ -1,0 +1,9 @@
+using FAF.Service.Interface;
+
+namespace InsideBankS.Server
+{
+  public static class Services
+  {
+	public static FirmBankingService FB { get; set; }
+  }
+}
