@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using FAF.Service.Interface;
 using FAF.Service.SignalR;
 using System.Net;
 using System.Web;
 using System.Web.Http;
 using FAF.Service;
 using FAF.Services.DataNew;
-using static FAF.Service.SignalR.Enums;
 using Newtonsoft.Json;
 using System.Xml;
 

@@ -1,9 +1,6 @@
 using FAF.Common.Profile;
-using FAF.DbService.Environment;
 using FAF.DbService.Interface;
-using FAF.Net.Tcp.TcpNetworkStream;
 using FAF.Service;
-using FAF.Service.Interface;
 using FAF.Service.SignalR;
 using System;
 using System.Collections.Generic;
@@ -12,7 +9,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using InsideBankS.FirmBanking;
 using InsideBankS.Net;
-using static FAF.Service.Interface.IService;
 using System.Linq;
 
 namespace InsideBankS.Server
@@ -248,6 +244,7 @@ namespace InsideBankS.Server
 			throw (new Exception("FB Command ID를 찾을 수 없습니다."));
 		}
 
+		svCmd.ME_RESPONSE.Reset();
 		lock (this)
 		{
 		  System.Threading.Thread.Sleep(10);
@@ -262,7 +259,6 @@ namespace InsideBankS.Server
 		  return -1;
 		}
 
-		svCmd.ME_RESPONSE.Reset();
 		try
 		{
 		  svCmd.ME_RESPONSE.WaitOne(nTimeoutSec * 1000, false);

@@ -80,7 +80,7 @@ namespace InsideBankS.Server
 		stringWriter.WriteLine(@"concurrentWrites=""false""");
 		stringWriter.WriteLine(@"keepFileOpen=""false""");
 		stringWriter.WriteLine(@"encoding=""utf-8"" />");
-		stringWriter.WriteLine(@"</ target >");
+		stringWriter.WriteLine(@"</target>");
 
 		stringWriter.WriteLine(@"<target xsi:type=""Console""");
 		stringWriter.WriteLine(@"name=""console""");
@@ -98,8 +98,8 @@ namespace InsideBankS.Server
 		stringWriter.WriteLine(@"</targets>");
 
 		stringWriter.WriteLine(@"<rules>");
-		stringWriter.WriteLine(@"<logger name="" * "" minlevel=""Trace"" writeTo=""asyncFile"" />");
-		stringWriter.WriteLine(@"<logger name="" * "" minlevel=""Trace"" writeTo=""console"" />");
+		stringWriter.WriteLine(@"<logger name=""*"" minlevel=""Trace"" writeTo=""asyncFile"" />");
+		stringWriter.WriteLine(@"<logger name=""*"" minlevel=""Trace"" writeTo=""console"" />");
 		stringWriter.WriteLine(@"</rules>");
 
 		stringWriter.WriteLine(@"</nlog>");

@@ -2,6 +2,7 @@ using Microsoft.AspNet.SignalR;
 using Microsoft.Owin.Hosting;
 using NLog;
 using FAF.Database.Management;
+using FAF.Service.SignalR;
 using System;
 using System.Configuration;
 using System.Diagnostics;

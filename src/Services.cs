@@ -1,5 +1,3 @@
-using FAF.Service.Interface;
-
 namespace InsideBankS.Server
 {
   public static class Services

@@ -1,12 +1,10 @@
 using FAF.Common;
 using FAF.Common.Profile;
-using FAF.DbService.Environment;
 using FAF.DbService.Interface;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using InsideBankS.Net.utils;
 
 namespace InsideBankS.Server
 {
