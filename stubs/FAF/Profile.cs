@@ -50,7 +50,11 @@ namespace FAF.Common.Profile
             var root = doc.DocumentElement;
             var sectionElement = root[section] ?? (XmlElement)root.AppendChild(doc.CreateElement(section));
             var entryElement = sectionElement[entry] ?? (XmlElement)sectionElement.AppendChild(doc.CreateElement(entry));
-            entryElement.InnerText = Convert.ToString(value);
+            var text = Convert.ToString(value);
+            if (text.Length == 0)
+                entryElement.IsEmpty = true;
+            else
+                entryElement.InnerText = text;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_fileName)));
             doc.Save(_fileName);
         }
