@@ -141,7 +141,8 @@ namespace InsideBankS.Net
 		}
 		catch (Exception ex)
 		{
-		  log.Error(ex, "전문 수신 에러");
+		  if (!_stop.WaitOne(0)) // Stop()이 연결을 닫은 것이 아니면
+			log.Error(ex, "전문 수신 에러");
 		}
 
 		lock (_stop)

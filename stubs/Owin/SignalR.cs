@@ -151,8 +151,9 @@ namespace Microsoft.AspNet.SignalR
     {
         public static readonly ConcurrentDictionary<string, LongPollingConnection> Connections = new ConcurrentDictionary<string, LongPollingConnection>();
 
-        public static async Task<JToken> Process(string command, NameValueCollectionReader request)
+        public static async Task<JToken> Process(string command, HttpListenerRequest request)
         {
+            var query = request.QueryString;
             if (command == "negotiate")
             {
                 var id = Guid.NewGuid().ToString();
@@ -160,18 +161,19 @@ namespace Microsoft.AspNet.SignalR
                 return new JObject
                 {
                     ["Url"] = "/signalr", ["ConnectionToken"] = id, ["ConnectionId"] = id,
-                    ["ProtocolVersion"] = request.Query("clientProtocol"), ["DisconnectTimeout"] = 30, ["TransportConnectTimeout"] = 5,
+                    // answered in the protocol version the client asks for
+                    ["ProtocolVersion"] = query["clientProtocol"], ["DisconnectTimeout"] = 30, ["TransportConnectTimeout"] = 5,
                 };
             }
 
             LongPollingConnection connection;
-            if (!Connections.TryGetValue(request.Query("connectionToken") ?? "", out connection))
+            if (!Connections.TryGetValue(query["connectionToken"] ?? "", out connection))
                 return null;
 
             switch (command)
             {
                 case "connect":
-                    connection.Hubs = JArray.Parse(request.Query("connectionData") ?? "[]")
+                    connection.Hubs = JArray.Parse(query["connectionData"] ?? "[]")
                         .Select(hub => (string)((JObject)hub).GetValue("Name", StringComparison.OrdinalIgnoreCase)).ToArray();
                     foreach (var hub in connection.Hubs)
                         await CreateHub(hub, connection.Id).OnConnected();
@@ -182,14 +184,20 @@ namespace Microsoft.AspNet.SignalR
                 case "reconnect":
                     return await connection.Take(20000);
                 case "send":
-                    return Invoke(connection.Id, request.Form("data"));
+                    return Invoke(connection.Id, ReadForm(request, "data"));
                 case "abort":
-                    Connections.TryRemove(connection.Id, out connection);
+                    Connections.TryRemove(connection.Id, out _);
                     foreach (var hub in connection.Hubs)
                         await CreateHub(hub, connection.Id).OnDisconnected(true);
                     return new JObject();
             }
             return null;
+        }
+
+        private static string ReadForm(HttpListenerRequest request, string name)
+        {
+            return new StreamReader(request.InputStream).ReadToEnd().Split('&').Select(p => p.Split(new[] { '=' }, 2))
+                .Where(p => p.Length == 2 && p[0] == name).Select(p => WebUtility.UrlDecode(p[1])).FirstOrDefault();
         }
 
         // runs the hub method on a new hub instance; its return value or error goes back to the caller
@@ -232,30 +240,6 @@ namespace Microsoft.AspNet.SignalR
             return instance;
         }
     }
-
-    internal class NameValueCollectionReader
-    {
-        private readonly HttpListenerRequest _request;
-        private string _form;
-
-        public NameValueCollectionReader(HttpListenerRequest request)
-        {
-            _request = request;
-        }
-
-        public string Query(string name)
-        {
-            return _request.QueryString[name];
-        }
-
-        public string Form(string name)
-        {
-            if (_form == null)
-                _form = new StreamReader(_request.InputStream).ReadToEnd();
-            return _form.Split('&').Select(p => p.Split(new[] { '=' }, 2))
-                .Where(p => p.Length == 2 && p[0] == name).Select(p => WebUtility.UrlDecode(p[1])).FirstOrDefault();
-        }
-    }
 }
 
 namespace Owin
@@ -273,7 +257,7 @@ namespace Owin
                     await next();
                     return;
                 }
-                var reply = await LongPolling.Process(path.Substring(prefix.Length).ToLowerInvariant(), new NameValueCollectionReader(context.Request));
+                var reply = await LongPolling.Process(path.Substring(prefix.Length).ToLowerInvariant(), context.Request);
                 if (reply == null)
                     context.Response.StatusCode = 400;
                 else
