@@ -224,15 +224,17 @@ namespace Microsoft.AspNet.SignalR
             return reply;
         }
 
+        private static readonly ConcurrentDictionary<string, Type> HubTypes = new ConcurrentDictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+
         private static Hub CreateHub(string name, string connectionId)
         {
-            var type = AppDomain.CurrentDomain.GetAssemblies()
+            var type = HubTypes.GetOrAdd(name, _ => AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(assembly =>
                 {
                     try { return assembly.GetTypes(); }
                     catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null).ToArray(); }
                 })
-                .FirstOrDefault(t => t.IsSubclassOf(typeof(Hub)) && !t.IsAbstract && t.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(t => t.IsSubclassOf(typeof(Hub)) && !t.IsAbstract && t.Name.Equals(name, StringComparison.OrdinalIgnoreCase)));
             if (type == null)
                 throw new InvalidOperationException("'" + name + "' Hub could not be resolved.");
             var instance = (Hub)Activator.CreateInstance(type);
