@@ -73,13 +73,13 @@ namespace InsideBankS.Server
 		return json;
 	  }
 
+	  con.ScrapRequest.Reset();
 	  var hubContext = Microsoft.AspNet.SignalR.GlobalHost.ConnectionManager.GetHubContext<SignalHub>();
 	  hubContext.Clients.Client(scrapInfo.con_id).PushScrapResult(scrapInfo);
-	  con.ScrapRequest.Reset();
-	  con.ScrapRequest.WaitOne();
+	  bool answered = con.ScrapRequest.WaitOne(TimeSpan.FromSeconds(60));
 	  rs.return_value = con.OTPNumber;
-	  rs.result = "success";
-	  rs.result_message = "";
+	  rs.result = answered ? "success" : "fail";
+	  rs.result_message = answered ? "" : "OTP 응답 시간 초과";
 	  con.OTPNumber = null;
 	  json = Newtonsoft.Json.JsonConvert.SerializeObject(rs);
 	  CommonCryptoProvider ccp = new CommonCryptoProvider();

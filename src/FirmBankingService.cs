@@ -204,7 +204,7 @@ namespace InsideBankS.Server
 		svCmd.COMMAND_ID = kid;
 
 		// 전문 전송, 응답 대기
-		if (this.SendFB(msgSend, _CM_FB.ConnectTimeout, ref svCmd) != 0)
+		if (this.SendFB(msgSend, _nTimeout_FB, ref svCmd) != 0)
 		  throw (new Exception("ServiceManager::Execute() - 전문전송 오류, 응답시간 초과 또는 이용자 취소요청."));
 
 
@@ -256,6 +256,10 @@ namespace InsideBankS.Server
 		{
 		  log.Error("ServiceManager::SendFB() - 전문 전송 중 오류가 발생했습니다. Return Code = " + nRetCode.ToString());
 		  svCmd.SOCKET_STREAM = null;
+		  lock (_mapCommand_FB)
+		  {
+			this._mapCommand_FB.Remove(svCmd.COMMAND_ID);
+		  }
 		  return -1;
 		}
 

@@ -71,7 +71,7 @@ namespace InsideBankS.Server
 	  catch (Exception ex)
 	  {
 		Trace.WriteLine(ex.ToString());
-		return (szIn);
+		return null;
 	  }
 	}
 

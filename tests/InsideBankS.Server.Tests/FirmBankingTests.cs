@@ -93,6 +93,30 @@ namespace InsideBankS.Server.Tests
         }
 
         [Fact]
+        public void Execute_NoReply_FailsAfterTheResponseTimeout()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 8911);
+            listener.Start();
+            // the peer keeps the connection and never replies
+            var peer = listener.AcceptTcpClientAsync();
+            try
+            {
+                var fb = new FirmBankingService();
+                fb.Start();
+                FBDataReceiver reply = null;
+                var execute = Task.Run(() => fb.Execute("KID0000006", Message("KID0000006", "이체"), "con-6", out reply));
+                Assert.True(execute.Wait(60000));
+                Assert.Equal(-91, execute.Result);
+                fb.Stop();
+            }
+            finally
+            {
+                peer.Result.Close();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void SocketStream_ReadsTrimmedFieldsAndNoneFromAShortMessage()
         {
             var stream = new SocketStream(Message("KID0000005", "본문"));

@@ -98,6 +98,24 @@ namespace InsideBankS.Server.Tests
         }
 
         [Fact]
+        public async Task ScrapApi_ClientThatNeverAnswers_FailsAfterAMinute()
+        {
+            var connection = new HubConnection("http://localhost:" + _web.Port);
+            connection.CreateHubProxy("SignalHub");
+            await connection.Start(new LongPollingTransport());
+            try
+            {
+                // within HttpClient's 100 s timeout
+                var result = await PostScrap(new { con_id = connection.ConnectionId });
+                Assert.Equal("fail", (string)result["result"]);
+            }
+            finally
+            {
+                connection.Stop();
+            }
+        }
+
+        [Fact]
         public async Task ClientUpdate_ServesFilesWithTheirType()
         {
             var text = await _http.GetAsync("ClientUpdate/a.txt");
