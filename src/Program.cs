@@ -1,13 +1,6 @@
 using System;
 using System.Threading;
-using System.Management;
 using NLog;
-using Microsoft.CSharp.RuntimeBinder;
-using Microsoft.CSharp;
-using InsideBankS.Net;
-using FAF.Service;
-using FAF.Service.SignalR;
-using Microsoft.AspNet.SignalR;
 
 namespace InsideBankS.Server
 {
@@ -30,7 +23,7 @@ namespace InsideBankS.Server
 		MainServer mainServer = new MainServer();
 		mainServer.Start();
 
-		System.Threading.Thread.Sleep(-1);
+		Thread.Sleep(Timeout.Infinite);
 	  }
 	  catch (Exception ex)
 	  {
