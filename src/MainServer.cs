@@ -49,7 +49,7 @@ namespace InsideBankS.Server
                 {
                     try
                     {
-                        System.Threading.Thread.Sleep(3000);
+                        Thread.Sleep(3000);
                         FileInfo fi = new FileInfo(srvUpdaterFileName);
                         FileInfo fi2 = new FileInfo(srvUpdaterNewFileName);
                         if (fi.LastWriteTime < fi2.LastWriteTime || fi.Length != fi2.Length)
@@ -166,7 +166,7 @@ namespace InsideBankS.Server
                 {
                     try
                     {
-                        Configuration.IsDebug = GetConfiguration("IsDebug", "N").ToUpper() == "Y" ? true : false;
+                        Configuration.IsDebug = GetConfiguration("IsDebug", "N").ToUpper() == "Y";
                         Configuration.TcpChannelPort = GetConfiguration("TcpChannelPort", "");
                     }
                     catch (Exception ex)
@@ -190,7 +190,7 @@ namespace InsideBankS.Server
         }
 
         //프로그램 실행
-        private void ExecuteApp(string fileName, string Arguments)
+        private void ExecuteApp(string fileName, string arguments)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace InsideBankS.Server
                 ps.UseShellExecute = false;
                 ps.CreateNoWindow = true;
                 if (!IsAdministrator()) ps.Verb = "runas"; // 관리자권한으로 실행되도록
-                ps.Arguments = Arguments;
+                ps.Arguments = arguments;
 
                 if (Process.Start(ps) == null)
                     log.Error("*프로그램 실행 중 오류가 발생했습니다.(PS is Null)\n");
@@ -235,7 +235,7 @@ namespace InsideBankS.Server
             var obj = ConfigurationManager.AppSettings[key];
             if (obj == null)
                 return defaultValue;
-            return obj.ToString();
+            return obj;
         }
         #endregion
     }
