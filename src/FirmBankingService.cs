@@ -208,8 +208,8 @@ namespace InsideBankS.Server
 		  throw (new Exception("ServiceManager::Execute() - 전문전송 오류, 응답시간 초과 또는 이용자 취소요청."));
 
 
-		string ScResutCode = svCmd.SOCKET_STREAM.GetSCReturnCode();
-		if ((ScResutCode != null) && ScResutCode == "811")
+		string scResultCode = svCmd.SOCKET_STREAM.GetSCReturnCode();
+		if ((scResultCode != null) && scResultCode == "811")
 		{
 		  dRecv = new FAF.Services.DataNew.FBDataReceiver(kid, svCmd.SOCKET_STREAM);
 		}
