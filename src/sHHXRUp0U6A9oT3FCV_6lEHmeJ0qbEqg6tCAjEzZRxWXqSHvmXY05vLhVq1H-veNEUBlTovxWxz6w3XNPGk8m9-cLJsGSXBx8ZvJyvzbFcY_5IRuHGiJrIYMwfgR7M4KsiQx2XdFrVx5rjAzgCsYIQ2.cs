@@ -89,12 +89,12 @@ namespace InsideBankS.Server
 	  catch (Exception ex)
 	  {
 		Trace.WriteLine(ex.ToString());
-		return (szIn);
+		return szIn;
 	  }
 	}
-  }
 
-  #endregion
+	#endregion
+  }
 
 
   public static class Configuration
@@ -212,9 +212,7 @@ namespace InsideBankS.Server
 	{
 	  get
 	  {
-		string szValue = _profile.GetValue(_SectionService, "TcpChannelPort", "");
-
-		return szValue;
+		return _profile.GetValue(_SectionService, "TcpChannelPort", "");
 	  }
 	  set
 	  {
@@ -226,8 +224,7 @@ namespace InsideBankS.Server
 	{
 	  get
 	  {
-		string szValue = _profile.GetValue(_SectionService, "SHB_URL", "https://bizbank.bank.example/serviceEndpoint/httpDigital");
-		return szValue;
+		return _profile.GetValue(_SectionService, "SHB_URL", "https://bizbank.bank.example/serviceEndpoint/httpDigital");
 	  }
 	  set
 	  {
