@@ -47,7 +47,6 @@ namespace InsideBankS.Server
 	private static string CheckAndReplaceXmlStr(string filePath)
 	{
 	  string szResult = string.Empty;
-	  string source = string.Empty;
 	  try
 	  {
 		if (File.Exists(filePath))
@@ -58,9 +57,7 @@ namespace InsideBankS.Server
 		  }
 		  
 		  var r = new Regex(badAmpersandRegex);
-		  source = r.Replace(szResult, goodAmpersand);
-
-		  return source;
+		  return r.Replace(szResult, goodAmpersand);
 		}	  
 
 		StringWriter stringWriter = new StringWriter();
